@@ -16,10 +16,10 @@ namespace HotelSources
 {
     public class Lorvemex : IHotel
     {
-        public static string _userName = string.Empty;
-        public static string _password = string.Empty;
-        public static string _lorvemexContext = string.Empty;
-        public static string HotelActionURL = "http://parsysxml.abreuonline.com/NewAvailabilityServlet/";
+        public string _userName = string.Empty;
+        public string _password = string.Empty;
+        public string _lorvemexContext = string.Empty;
+        public static string HotelActionURL = "https://parsysxml.abreuonline.com/NewAvailabilityServlet/";
         public static string EndActionName = "/OTA2014Compact";
         private HotelSearchRQ _searchRequest;
         string traceid = string.Empty;
@@ -337,6 +337,7 @@ namespace HotelSources
                         {
                             List<XmlNode> roomRate = hotel.SelectNodes("Rooms/Room").Cast<XmlNode>().Where(node => node.Attributes["RPH"].InnerText.Contains(roomSeq.ToString())).ToList();
                             RoomAmount = decimal.Zero;
+                            DateTime roomCancellationTime = default(DateTime);
                             foreach (var room in roomRate)
                             {
                                 foreach (XmlNode roomlist in room.SelectNodes("RoomRates/RoomRate"))
@@ -361,9 +362,9 @@ namespace HotelSources
                                         if (RoomAmount == 0 || RoomAmount > Convert.ToDecimal(mealTypeInfo))
                                         {
                                             if (roomlist.SelectSingleNode("CancelPenalties/@NonRefundable").Value == "0")
-                                                cancellationTime = Convert.ToDateTime(_searchRequest.Request.StayDateRange.Start).AddDays(-int.Parse(roomlist.SelectNodes("CancelPenalties/CancelPenalty/Deadline/@Units")[0].Value));
+                                                roomCancellationTime = Convert.ToDateTime(_searchRequest.Request.StayDateRange.Start).AddDays(-int.Parse(roomlist.SelectNodes("CancelPenalties/CancelPenalty/Deadline/@Units")[0].Value));
                                             else
-                                                cancellationTime = Convert.ToDateTime(System.DateTime.Now);
+                                                roomCancellationTime = Convert.ToDateTime(System.DateTime.Now);
                                             basisType = HotelBookingEngine.MapHotelBoardBasis.GetMappedBoardBasis(roomlist.Attributes["MealPlan"].InnerText);
                                             if (_hotelStay.BasicPropertyInfo.BedType == null || !_hotelStay.BasicPropertyInfo.BedType.Contains(basisType))
                                                 _hotelStay.BasicPropertyInfo.BedType += (!string.IsNullOrEmpty(_hotelStay.BasicPropertyInfo.BedType) ? "," : "") + basisType;
@@ -373,11 +374,16 @@ namespace HotelSources
                                     }
                                 }
                             }
+                            if (RoomAmount > 0 && (cancellationTime == default(DateTime) || roomCancellationTime < cancellationTime))
+                                cancellationTime = roomCancellationTime;
                             roomSeq++;
                             if (RoomAmount > 0)
                                 hSearchAmount += RoomAmount;
                             else
+                            {
                                 hSearchAmount = 0;
+                                break;
+                            }
 
 
                             if (_hotelStay.BasicPropertyInfo.BedType == null || !_hotelStay.BasicPropertyInfo.BedType.Contains(basisType))
@@ -477,12 +483,12 @@ namespace HotelSources
                             AbreRS.GTCityId = _searchRequest.Request.HotelCity.GTCityId;
                             AbreRS.CountryCode = _searchRequest.Request.HotelCity.CountryCode;
 
-                            n = hotel.SelectSingleNode("info/Address");
+                            n = hotel.SelectSingleNode("Info/Address");
                             if (n != null && string.IsNullOrEmpty(AbreRS.Address))
                             {
                                 if (string.IsNullOrEmpty(AbreRS.Address))
                                     if (n.SelectSingleNode("AddressLine") != null)
-                                        AbreRS.Address = Convert.ToString(hotel.SelectSingleNode("info/Address/AddressLine").InnerText);
+                                        AbreRS.Address = Convert.ToString(hotel.SelectSingleNode("Info/Address/AddressLine").InnerText);
 
                                 if (string.IsNullOrEmpty(AbreRS.CityName))
                                     if (n.SelectSingleNode("CityName") != null)
@@ -497,7 +503,7 @@ namespace HotelSources
                             }
                             HotelProperty.GetCityInfo(ref AbreRS, _searchRequest.Request.HotelCity);
 
-                            n = hotel.SelectSingleNode("info/Contacts");
+                            n = hotel.SelectSingleNode("Info/Contacts");
                             if (n != null && string.IsNullOrEmpty(AbreRS.PhoneNo))
                             {
                                 if (n.Attributes["Phone"] != null)
@@ -506,7 +512,7 @@ namespace HotelSources
                                     AbreRS.FaxNo = Convert.ToString(n.Attributes["Fax"].Value);
                             }
 
-                            n = hotel.SelectSingleNode("info/Policy");
+                            n = hotel.SelectSingleNode("Info/Policy");
                             if (n != null && string.IsNullOrEmpty(AbreRS.CheckInTime))
                             {
                                 if (n.Attributes["CheckInTime"] != null)
@@ -835,7 +841,7 @@ namespace HotelSources
                 }
                 else
                 {
-                    List<DateTime> lstDates = CancelationPolicyList.Select(o => o.Start).Distinct().ToList();
+                    List<DateTime> lstDates = CancelationPolicyList.OrderBy(i => i.Start).Select(o => o.Start).Distinct().ToList();
                     CancellationDate = lstDates[0];
                     roomtype.CnxPolicy = "Free CXL until " + lstDates[0].ToString("dd/MM/yyyy");
                 }
@@ -946,7 +952,7 @@ namespace HotelSources
                 abreBookingRQ.Append("<Guests>");
                 for (int j = 0; j <= BookRequest.Rooms[i].Adults.Length - 1; j++)
                 {
-                    abreBookingRQ.Append("<Guest AgeCode='A' " + (i == 0 ? " LeadGuest='1'" : "") + ">");
+                    abreBookingRQ.Append("<Guest AgeCode='A' " + (i == 0 && j == 0 ? " LeadGuest='1'" : "") + ">");
                     abreBookingRQ.Append("<PersonName>");
                     abreBookingRQ.Append("<NamePrefix>" + GetTitle(BookRequest.Rooms[i].Adults[j].Title.ToLower().Replace(".", ""))+ "</NamePrefix>");
                     abreBookingRQ.Append("<GivenName>" + SecurityElement.Escape(BookRequest.Rooms[i].Adults[j].FirstName) + "</GivenName>");
@@ -1160,6 +1166,8 @@ namespace HotelSources
         {
             string strPreCancelResult = string.Empty;
             string searchRS = string.Empty;
+            if (!getCredentials(PreBookRequest.AgentSupplierMapping))
+                return strPreCancelResult;
 
             StringBuilder LorvemexPreCancelRQ = new StringBuilder();
 

@@ -1,6 +1,6 @@
 // Stand-in for the supplier's XML server, which cannot be reached from here. It serves the three OTA2014Compact
 // paths that Lorvemex posts to, computes each answer from inventory.xml and keeps its reservations in memory while
-// it runs. It checks no credentials: the supplier's sign-in is not rebuilt.
+// it runs. It only asks that a user name be sent: the supplier's sign-in is not rebuilt.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -55,7 +55,10 @@ namespace LorvemexServer
                 XElement answer;
                 try
                 {
-                    XElement request = XElement.Load(context.Request.InputStream).Descendants().First(e => e.Name.LocalName.StartsWith("OTA_"));
+                    XElement envelope = XElement.Load(context.Request.InputStream);
+                    if (string.IsNullOrEmpty(envelope.Descendants().FirstOrDefault(e => e.Name.LocalName == "Username")?.Value))
+                        throw new InvalidOperationException("No user name");
+                    XElement request = envelope.Descendants().First(e => e.Name.LocalName.StartsWith("OTA_"));
                     if (path.EndsWith("/NewAvailabilityServlet/hotelavail/OTA2014Compact"))
                         answer = Availability(request);
                     else if (path.EndsWith("/NewAvailabilityServlet/hotelres/OTA2014Compact"))
@@ -202,7 +205,7 @@ namespace LorvemexServer
             return new XElement(Ns + "RoomRate", new XAttribute("BookingCode", bookingCode), new XAttribute("MealPlan", part[2]),
                 new XElement(Ns + "Total", new XAttribute("Amount", Money(total)), new XAttribute("Currency", part[5])),
                 new XElement(Ns + "CancelPenalties", new XAttribute("NonRefundable", nonRefundable ? "1" : "0"),
-                    nonRefundable ? null : hotel.Elements("Penalty").OrderByDescending(p => (int)p.Attribute("Days")).Select(p =>
+                    nonRefundable ? null : (room.Elements("Penalty").Any() ? room : hotel).Elements("Penalty").OrderByDescending(p => (int)p.Attribute("Days")).Select(p =>
                         new XElement(Ns + "CancelPenalty",
                             new XElement(Ns + "Deadline", new XAttribute("Units", (string)p.Attribute("Days"))),
                             new XElement(Ns + "Charge", new XAttribute("Amount", Money(total * (decimal)p.Attribute("Percent") / 100)))))));

@@ -207,6 +207,21 @@ namespace Tests
         }
 
         [Fact]
+        public void FreeCancellation_IsUntilTheEarliestDeadlineOfAnyRoom()
+        {
+            RoomStayCandidatesType single = new RoomStayCandidatesType { GuestCounts = new List<GuestCountType> { new GuestCountType { PaxCode = "10", Count = 1 } } };
+            string expected = "Free CXL until " + Start.AddDays(-12).ToString("dd/MM/yyyy");
+            foreach (bool singleFirst in new[] { true, false })
+            {
+                HotelSearchRQ request = SearchRQ("deadline", "EDI");
+                request.Request.Rooms = singleFirst ? new[] { single, request.Request.Rooms[1] } : new[] { request.Request.Rooms[1], single };
+
+                Assert.Equal(expected, Stays(Search(request))["GT2002|EDI02"].BasicPropertyInfo.CnxPolicy);
+                Assert.Equal(expected, Price(request, "GT2002|EDI02").RoomTypes.OrderBy(r => r.TotalPrice).First().CnxPolicy);
+            }
+        }
+
+        [Fact]
         public void Book_ReservesTheRoomsPriced()
         {
             HotelBookRS booked = new SerializeDeserialize<HotelBookRS>().DeserializeData(Book(CheapestLondonCode()));
