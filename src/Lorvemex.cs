@@ -129,7 +129,7 @@ namespace HotelSources
         }
 
         /// <summary>
-        /// Search_FilterRelatedChanges
+        /// Applies the requested meal types to the search answer kept under the trace id.
         /// </summary>
         /// <param name="response"></param>
         public void Search_Filter(ref HotelSearchRS response)
@@ -299,7 +299,7 @@ namespace HotelSources
                     decimal hSearchAmount = decimal.Zero;
                     decimal RoomAmount = decimal.Zero;
                     int roomSeq = 1;
-                    string mealTypeInfo = string.Empty;
+                    string rateAmount = string.Empty;
                     string mealType = string.Empty;
                     string basisType = string.Empty;
 
@@ -330,19 +330,19 @@ namespace HotelSources
                             if (response.Filter.HotelRating == null || !response.Filter.HotelRating.Contains(_hotelStay.BasicPropertyInfo.StarRating))
                                 response.Filter.HotelRating += (!string.IsNullOrEmpty(response.Filter.HotelRating) ? "," : "") + _hotelStay.BasicPropertyInfo.StarRating;
                         }
-                        hSearchAmount = 0; RoomAmount = decimal.Zero; roomSeq = 1; mealTypeInfo = string.Empty; mealType = string.Empty; basisType = string.Empty;
+                        hSearchAmount = 0; RoomAmount = decimal.Zero; roomSeq = 1; rateAmount = string.Empty; mealType = string.Empty; basisType = string.Empty;
                         DateTime cancellationTime = default(DateTime);
                         bool[] roomMatched = new bool[_searchRequest.Request.Rooms.Count()];
                         for (var i = 0; i < _searchRequest.Request.Rooms.Count(); i++)
                         {
-                            List<XmlNode> roomRate = hotel.SelectNodes("Rooms/Room").Cast<XmlNode>().Where(node => node.Attributes["RPH"].InnerText.Contains(roomSeq.ToString())).ToList();
+                            List<XmlNode> rooms = hotel.SelectNodes("Rooms/Room").Cast<XmlNode>().Where(node => node.Attributes["RPH"].InnerText.Contains(roomSeq.ToString())).ToList();
                             RoomAmount = decimal.Zero;
                             DateTime roomCancellationTime = default(DateTime);
-                            foreach (var room in roomRate)
+                            foreach (var room in rooms)
                             {
-                                foreach (XmlNode roomlist in room.SelectNodes("RoomRates/RoomRate"))
+                                foreach (XmlNode roomRate in room.SelectNodes("RoomRates/RoomRate"))
                                 {
-                                    mealType = HotelBookingEngine.MapHotelBoardBasis.GetMappedBoardBasis(MealInfo(roomlist.Attributes["MealPlan"].InnerText.ToUpper()).ToUpper());
+                                    mealType = HotelBookingEngine.MapHotelBoardBasis.GetMappedBoardBasis(MealInfo(roomRate.Attributes["MealPlan"].InnerText.ToUpper()).ToUpper());
 
                                     if (string.IsNullOrEmpty(_searchRequest.Request.MealType) || _searchRequest.Request.MealType.ToUpper().Split(',').Contains(mealType))
                                     {
@@ -357,18 +357,18 @@ namespace HotelSources
 
                                         #endregion filter
 
-                                        mealTypeInfo = roomlist.SelectSingleNode("Total/@Amount").InnerText;
+                                        rateAmount = roomRate.SelectSingleNode("Total/@Amount").InnerText;
 
-                                        if (RoomAmount == 0 || RoomAmount > Convert.ToDecimal(mealTypeInfo))
+                                        if (RoomAmount == 0 || RoomAmount > Convert.ToDecimal(rateAmount))
                                         {
-                                            if (roomlist.SelectSingleNode("CancelPenalties/@NonRefundable").Value == "0")
-                                                roomCancellationTime = Convert.ToDateTime(_searchRequest.Request.StayDateRange.Start).AddDays(-int.Parse(roomlist.SelectNodes("CancelPenalties/CancelPenalty/Deadline/@Units")[0].Value));
+                                            if (roomRate.SelectSingleNode("CancelPenalties/@NonRefundable").Value == "0")
+                                                roomCancellationTime = Convert.ToDateTime(_searchRequest.Request.StayDateRange.Start).AddDays(-int.Parse(roomRate.SelectNodes("CancelPenalties/CancelPenalty/Deadline/@Units")[0].Value));
                                             else
                                                 roomCancellationTime = Convert.ToDateTime(System.DateTime.Now);
-                                            basisType = HotelBookingEngine.MapHotelBoardBasis.GetMappedBoardBasis(roomlist.Attributes["MealPlan"].InnerText);
+                                            basisType = HotelBookingEngine.MapHotelBoardBasis.GetMappedBoardBasis(roomRate.Attributes["MealPlan"].InnerText);
                                             if (_hotelStay.BasicPropertyInfo.BedType == null || !_hotelStay.BasicPropertyInfo.BedType.Contains(basisType))
                                                 _hotelStay.BasicPropertyInfo.BedType += (!string.IsNullOrEmpty(_hotelStay.BasicPropertyInfo.BedType) ? "," : "") + basisType;
-                                            RoomAmount = Math.Round(Convert.ToDecimal(mealTypeInfo), 2);
+                                            RoomAmount = Math.Round(Convert.ToDecimal(rateAmount), 2);
                                             roomMatched[roomSeq - 1] = true;
                                         }
                                     }
@@ -452,8 +452,8 @@ namespace HotelSources
                     ConversionRate = _searchRequest.CurrencyConversion.Where(x => x.FromCurrency == "GBP").FirstOrDefault().CurrentConversionFactor;
 
 
-                XmlNode hotelList = doc.SelectSingleNode("//OTA_HotelAvailRS/Hotels/Hotel/Info");
-                if (hotelList != null)
+                XmlNode firstHotelInfo = doc.SelectSingleNode("//OTA_HotelAvailRS/Hotels/Hotel/Info");
+                if (firstHotelInfo != null)
                 {
                     XmlNodeList hotels = doc.SelectNodes("//OTA_HotelAvailRS/Hotels/Hotel");
                     foreach (XmlNode hotel in hotels)
@@ -600,13 +600,13 @@ namespace HotelSources
 
             if (rooms.Length == 1)
             {
-                var SingleRoomList = SeparateRoomList[0].AsEnumerable().Select(dt1 => new
+                var roomCombinations = SeparateRoomList[0].AsEnumerable().Select(dt1 => new
                 {
                     dt1,
                 }).ToList();
                 SeparateRoomList.Clear();
 
-                foreach (var item in SingleRoomList)
+                foreach (var item in roomCombinations)
                 {
                     List<RoomRate> dt = new List<RoomRate>();
                     dt.Add(item.dt1);
@@ -617,14 +617,14 @@ namespace HotelSources
 
             if (rooms.Length == 2)
             {
-                var SingleRoomList = SeparateRoomList[0].AsEnumerable().SelectMany(dt1 => SeparateRoomList[1].AsEnumerable(), (dt1, dt2) => new
+                var roomCombinations = SeparateRoomList[0].AsEnumerable().SelectMany(dt1 => SeparateRoomList[1].AsEnumerable(), (dt1, dt2) => new
                 {
                     dt1,
                     dt2
                 }).ToList();
                 SeparateRoomList.Clear();
 
-                foreach (var item in SingleRoomList)
+                foreach (var item in roomCombinations)
                 {
                     List<RoomRate> dt = new List<RoomRate>();
                     dt.Add(item.dt1);
@@ -636,7 +636,7 @@ namespace HotelSources
 
             if (rooms.Length == 3)
             {
-                var SingleRoomList = SeparateRoomList[0].AsEnumerable().SelectMany(dt1 => SeparateRoomList[1].AsEnumerable(), (dt1, dt2) => new
+                var roomCombinations = SeparateRoomList[0].AsEnumerable().SelectMany(dt1 => SeparateRoomList[1].AsEnumerable(), (dt1, dt2) => new
                 {
                     dt1,
                     dt2
@@ -648,7 +648,7 @@ namespace HotelSources
                 }).ToList();
                 SeparateRoomList.Clear();
 
-                foreach (var item in SingleRoomList)
+                foreach (var item in roomCombinations)
                 {
                     List<RoomRate> dt = new List<RoomRate>();
                     dt.Add(item.dt1);
@@ -661,13 +661,13 @@ namespace HotelSources
 
             if (rooms.Length == 4)
             {
-                var SingleRoomList = SeparateRoomList[0].AsEnumerable()
+                var roomCombinations = SeparateRoomList[0].AsEnumerable()
                             .SelectMany(RM1 => SeparateRoomList[1].AsEnumerable(), (RM1, RM2) => new { RM1, RM2 })
                             .SelectMany(a => SeparateRoomList[2].AsEnumerable(), (a, RM3) => new { a, RM3 })
                             .SelectMany(a => SeparateRoomList[3].AsEnumerable(), (a, RM4) => new { a.a.RM1, a.a.RM2, a.RM3, RM4 })
                             .ToList();
                 SeparateRoomList.Clear();
-                foreach (var item in SingleRoomList)
+                foreach (var item in roomCombinations)
                 {
                     List<RoomRate> dt = new List<RoomRate>();
                     dt.Add(item.RM1);
@@ -721,12 +721,12 @@ namespace HotelSources
                             ccp.Room = RoomPrice_Compare_Count + "";
                             CancelationPolicyList.Add(ccp);
 
-                            DateTime stDate = Convert.ToDateTime(_searchRequest.Request.StayDateRange.Start);
+                            DateTime penaltyEnd = Convert.ToDateTime(_searchRequest.Request.StayDateRange.Start);
                             if (cp.Deadline.Units != null)
-                                stDate = _searchRequest.Request.StayDateRange.Start.AddDays(-Convert.ToInt32(cp.Deadline.Units)).AddDays(-1);
+                                penaltyEnd = _searchRequest.Request.StayDateRange.Start.AddDays(-Convert.ToInt32(cp.Deadline.Units)).AddDays(-1);
                             if (string.IsNullOrEmpty(CancellationDateInfo))
                                 CancellationDateInfo = _searchRequest.Request.StayDateRange.Start.AddDays(-Convert.ToInt32(cp.Deadline.Units)).ToString();
-                            CancelPolicy.getCancelPolicyDeadLine(ref cpt, _searchRequest.Agent, _searchRequest.Request.StayDateRange.Start.AddDays(-Convert.ToInt32(cp.Deadline.Units)), stDate, traceid, "Lorvemex", ref cancelPenaltyList);
+                            CancelPolicy.getCancelPolicyDeadLine(ref cpt, _searchRequest.Agent, _searchRequest.Request.StayDateRange.Start.AddDays(-Convert.ToInt32(cp.Deadline.Units)), penaltyEnd, traceid, "Lorvemex", ref cancelPenaltyList);
                             cancelPolicies.CancelPenalties = cancelPenaltyList.ToArray<CancelPenaltyType>();
                             RateCount++;
                         }
@@ -796,10 +796,10 @@ namespace HotelSources
                     if (rooms.Length == getRoomCancelPolicy_List_Modified.Count())
                     {
                         CancelPenaltyType tempCPT = new CancelPenaltyType();
-                        AmountPercentType tempATP = new AmountPercentType();
-                        tempATP.Amount = getRoomCancelPolicy_List_Modified.Sum(o => o.Amount);
-                        tempATP.BasisType = AmountPercentTypeBasisType.DayRates;
-                        tempCPT.AmountPercent = tempATP;
+                        AmountPercentType tempAPT = new AmountPercentType();
+                        tempAPT.Amount = getRoomCancelPolicy_List_Modified.Sum(o => o.Amount);
+                        tempAPT.BasisType = AmountPercentTypeBasisType.DayRates;
+                        tempCPT.AmountPercent = tempAPT;
                         tempCPT.Start = Convert.ToDateTime(DateList[i].ToString().Split('_')[0]).Date;
                         tempCPT.End = Convert.ToDateTime(DateList[i].ToString().Split('_')[1]).Date;
                         cancelPenaltyList_Details.Add(tempCPT);
@@ -815,10 +815,10 @@ namespace HotelSources
                     if (getRoomCancelPolicy_List.Count > 0 && cancelPenaltyList_Details.Count() == 1)
                     {
                         CancelPenaltyType tempCPT = new CancelPenaltyType();
-                        AmountPercentType tempATP = new AmountPercentType();
-                        tempATP.Amount = cancelPenaltyList_Details[0].AmountPercent.Amount;
-                        tempATP.BasisType = AmountPercentTypeBasisType.DayRates;
-                        tempCPT.AmountPercent = tempATP;
+                        AmountPercentType tempAPT = new AmountPercentType();
+                        tempAPT.Amount = cancelPenaltyList_Details[0].AmountPercent.Amount;
+                        tempAPT.BasisType = AmountPercentTypeBasisType.DayRates;
+                        tempCPT.AmountPercent = tempAPT;
                         tempCPT.Start = Convert.ToDateTime(System.DateTime.Now.Date);
                         tempCPT.End = Convert.ToDateTime(DateList[i].ToString().Split('_')[1]);
                         cancelPenaltyList_Details.Clear();
@@ -1038,21 +1038,21 @@ namespace HotelSources
                             List<CancelPenaltyType> cancelPenaltyList = new List<CancelPenaltyType>();
                             foreach (XmlNode node1 in nodeList1)
                             {
-                                int polcy_Counter = 0;
+                                int policyCounter = 0;
                                 foreach (XmlNode node2 in node1.SelectNodes("RoomRate/CancelPenalties/CancelPenalty"))
                                 {
                                     CancelPenaltyType cpt1 = new CancelPenaltyType();
                                     cpt1.AmountPercent = new AmountPercentType();
                                     cpt1.AmountPercent.BasisType = AmountPercentTypeBasisType.DayRates;
                                     cpt1.AmountPercent.Amount = Math.Round(Convert.ToDecimal(node2["Charge"].Attributes["Amount"].InnerText) * ConversionRate, 2);
-                                    DateTime stDate = BookingRQ.StayDateRange.Start;
-                                    if (node1.SelectNodes("RoomRate/CancelPenalties/CancelPenalty").Count > 0 && polcy_Counter != node1.SelectNodes("RoomRate/CancelPenalties/CancelPenalty").Count - 1)
+                                    DateTime penaltyEnd = BookingRQ.StayDateRange.Start;
+                                    if (node1.SelectNodes("RoomRate/CancelPenalties/CancelPenalty").Count > 0 && policyCounter != node1.SelectNodes("RoomRate/CancelPenalties/CancelPenalty").Count - 1)
                                     {
-                                        stDate = BookingRQ.StayDateRange.Start.AddDays(-Convert.ToInt32(node1.SelectNodes("RoomRate/CancelPenalties/CancelPenalty")[polcy_Counter + 1]["Deadline"].Attributes["Units"].InnerText));
-                                        stDate = stDate.AddDays(-1);
+                                        penaltyEnd = BookingRQ.StayDateRange.Start.AddDays(-Convert.ToInt32(node1.SelectNodes("RoomRate/CancelPenalties/CancelPenalty")[policyCounter + 1]["Deadline"].Attributes["Units"].InnerText));
+                                        penaltyEnd = penaltyEnd.AddDays(-1);
                                     }
-                                    CancelPolicy.getCancelPolicyDeadLine(ref cpt1, BookingRQ.Agent, BookingRQ.StayDateRange.Start.AddDays(-Convert.ToInt32(node2["Deadline"].Attributes["Units"].InnerText)), stDate, traceid, "Lorvemex", ref cancelPenaltyList);
-                                    polcy_Counter = polcy_Counter + 1;
+                                    CancelPolicy.getCancelPolicyDeadLine(ref cpt1, BookingRQ.Agent, BookingRQ.StayDateRange.Start.AddDays(-Convert.ToInt32(node2["Deadline"].Attributes["Units"].InnerText)), penaltyEnd, traceid, "Lorvemex", ref cancelPenaltyList);
+                                    policyCounter = policyCounter + 1;
                                 }
                             }
                             cpt.CancelPenalties = cancelPenaltyList.ToArray();
@@ -1101,7 +1101,7 @@ namespace HotelSources
             string Cancelation = string.Empty;
             if (getCredentials(CancelRequest.AgentSupplierMapping))
             {
-                string searchRS = string.Empty;
+                string cancelRS = string.Empty;
                 traceid = CancelRequest.TraceId;
                 try
                 {
@@ -1124,21 +1124,21 @@ namespace HotelSources
                     LorvemexCancelRQ.Append("</soap-env:Envelope>");
                     
                     Audit.SaveXml("Lorvemex/Cancel/RQ_" + traceid, LorvemexCancelRQ.ToString());
-                    if (GetSupplierRS(LorvemexCancelRQ.ToString(), HotelActionURL + "hotelcancel", ref searchRS))
+                    if (GetSupplierRS(LorvemexCancelRQ.ToString(), HotelActionURL + "hotelcancel", ref cancelRS))
                     {
                         try
                         {
-                            Audit.SaveXml("Lorvemex/Cancel/RS_" + traceid, searchRS);
+                            Audit.SaveXml("Lorvemex/Cancel/RS_" + traceid, cancelRS);
                             XmlDocument doc = new XmlDocument();
-                            doc.LoadXml(searchRS.Replace("<?xml version=\"1.0\" encoding=\"utf-8\"?>", "").Replace("xmlns=\"http://parsec.es/hotelapi/OTA2014Compact\"", ""));
-                            HotelCancelRQRS C_Response = new HotelCancelRQRS();
+                            doc.LoadXml(cancelRS.Replace("<?xml version=\"1.0\" encoding=\"utf-8\"?>", "").Replace("xmlns=\"http://parsec.es/hotelapi/OTA2014Compact\"", ""));
+                            HotelCancelRQRS cancelResponse = new HotelCancelRQRS();
                             XmlNode node = doc.SelectSingleNode("OTA_BookingInfoRS");
                             if (node != null)
                             {
-                                C_Response.CancelId = node.SelectSingleNode("HotelResList/HotelRes/HotelResInfo/HotelResIDs/HotelResID/@ID").InnerText + "|" + doc.SelectSingleNode("OTA_BookingInfoRS/ResGlobalInfo/ResIDs/ResID/@ID").InnerText;
-                                C_Response.CancelStatus = node.SelectSingleNode("HotelResList/HotelRes/@ResStatus").InnerText.Replace("CA", "Confirmed");
+                                cancelResponse.CancelId = node.SelectSingleNode("HotelResList/HotelRes/HotelResInfo/HotelResIDs/HotelResID/@ID").InnerText + "|" + doc.SelectSingleNode("OTA_BookingInfoRS/ResGlobalInfo/ResIDs/ResID/@ID").InnerText;
+                                cancelResponse.CancelStatus = node.SelectSingleNode("HotelResList/HotelRes/@ResStatus").InnerText.Replace("CA", "Confirmed");
                             }
-                            Cancelation = Common.Serialize(C_Response);
+                            Cancelation = Common.Serialize(cancelResponse);
                         }
                         catch (Exception ex)
                         {
@@ -1162,11 +1162,11 @@ namespace HotelSources
             return Cancelation;
         }
 
-        public string PreCancel(HotelCancelRQRS PreBookRequest)
+        public string PreCancel(HotelCancelRQRS PreCancelRequest)
         {
             string strPreCancelResult = string.Empty;
             string searchRS = string.Empty;
-            if (!getCredentials(PreBookRequest.AgentSupplierMapping))
+            if (!getCredentials(PreCancelRequest.AgentSupplierMapping))
                 return strPreCancelResult;
 
             StringBuilder LorvemexPreCancelRQ = new StringBuilder();
@@ -1182,27 +1182,27 @@ namespace HotelSources
             LorvemexPreCancelRQ.Append("</soap-env:Header>");
             LorvemexPreCancelRQ.Append("<soap-env:Body>");
             LorvemexPreCancelRQ.Append("<OTA_CancelRQ xmlns='http://parsec.es/hotelapi/OTA2014Compact' Transaction='PreCancel'>");
-            LorvemexPreCancelRQ.Append("<UniqueID Type='Locator' ID='" + SecurityElement.Escape(PreBookRequest.SupplierRef.Split('^')[0]) + "'/>");
+            LorvemexPreCancelRQ.Append("<UniqueID Type='Locator' ID='" + SecurityElement.Escape(PreCancelRequest.SupplierRef.Split('^')[0]) + "'/>");
             LorvemexPreCancelRQ.Append("</OTA_CancelRQ>");
             LorvemexPreCancelRQ.Append("</soap-env:Body>");
             LorvemexPreCancelRQ.Append("</soap-env:Envelope>");
 
-            string resposeRs = string.Empty;
+            string responseRS = string.Empty;
 
-            if (GetSupplierRS(LorvemexPreCancelRQ.ToString(), HotelActionURL + "hotelcancel", ref resposeRs))
+            if (GetSupplierRS(LorvemexPreCancelRQ.ToString(), HotelActionURL + "hotelcancel", ref responseRS))
             {
-                strPreCancelResult = resposeRs;
+                strPreCancelResult = responseRS;
             }
 
             return strPreCancelResult;
         }
         #endregion
 
-        private bool GetSupplierRS(string pRequest, string HotelActionURL, ref string pSearchRS)
+        private bool GetSupplierRS(string pRequest, string pActionURL, ref string pResponse)
         {
             try
             {
-                HttpWebRequest Request = (HttpWebRequest)WebRequest.Create(new Uri(HotelActionURL + EndActionName));
+                HttpWebRequest Request = (HttpWebRequest)WebRequest.Create(new Uri(pActionURL + EndActionName));
                 Request.ContentType = "text/xml;charset=utf-8";
                 Request.Method = "POST";
                 Request.Timeout = 100000;
@@ -1222,14 +1222,14 @@ namespace HotelSources
                     else
                         streamRes = new StreamReader(response.GetResponseStream());
 
-                    pSearchRS = streamRes.ReadToEnd().Replace("<?xml version=\"1.0\" encoding=\"utf-8\"?>", "");
-                    if (pSearchRS.ToLower().Contains("<errors>") && pSearchRS.ToLower().Contains("notprocessed"))
+                    pResponse = streamRes.ReadToEnd().Replace("<?xml version=\"1.0\" encoding=\"utf-8\"?>", "");
+                    if (pResponse.ToLower().Contains("<errors>") && pResponse.ToLower().Contains("notprocessed"))
                         return false;
                 }
             }
             catch (Exception ex)
             {
-                pSearchRS = Audit.SerializeError(ex.Message, traceid);
+                pResponse = Audit.SerializeError(ex.Message, traceid);
                 return false;
             }
             return true;

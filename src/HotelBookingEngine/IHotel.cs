@@ -9,7 +9,7 @@ namespace HotelBookingEngine
         string Price(HotelSearchRQ pSearchRequest, string HotelId);
         string Book(HotelBookRQ BookRequest);
         string CancelBookingRQRS(HotelCancelRQRS CancelRequest);
-        string PreCancel(HotelCancelRQRS PreBookRequest);
+        string PreCancel(HotelCancelRQRS PreCancelRequest);
     }
 
     /// <summary>
