@@ -268,8 +268,7 @@ namespace HotelSources
             AbreSB.Append("</OTA_HotelAvailRQ>");
             AbreSB.Append("</soap-env:Body>");
             AbreSB.Append("</soap-env:Envelope>");
-            string searchRQ = AbreSB.ToString();
-            return searchRQ;
+            return AbreSB.ToString();
         }
         /// <summary>
         /// Parse search response XML
@@ -315,7 +314,7 @@ namespace HotelSources
 
                         HotelProperty.GetCommonHotelInfo(_searchRequest.dsHotelData, "Lorvemex", ref response, ref _hotelStay);
 
-                        _hotelStay.BasicPropertyInfo.HotelCode += ((!string.IsNullOrEmpty(_searchRequest.Request.MealType)) ? "|" + _searchRequest.Request.MealType.ToString() : "");
+                        _hotelStay.BasicPropertyInfo.HotelCode += ((!string.IsNullOrEmpty(_searchRequest.Request.MealType)) ? "|" + _searchRequest.Request.MealType : "");
 
                         n = hotel["Info"].Attributes["HotelName"];
                         if (n != null && string.IsNullOrEmpty(_hotelStay.BasicPropertyInfo.HotelName))
@@ -362,9 +361,9 @@ namespace HotelSources
                                         if (RoomAmount == 0 || RoomAmount > Convert.ToDecimal(rateAmount))
                                         {
                                             if (roomRate.SelectSingleNode("CancelPenalties/@NonRefundable").Value == "0")
-                                                roomCancellationTime = Convert.ToDateTime(_searchRequest.Request.StayDateRange.Start).AddDays(-int.Parse(roomRate.SelectNodes("CancelPenalties/CancelPenalty/Deadline/@Units")[0].Value));
+                                                roomCancellationTime = _searchRequest.Request.StayDateRange.Start.AddDays(-int.Parse(roomRate.SelectNodes("CancelPenalties/CancelPenalty/Deadline/@Units")[0].Value));
                                             else
-                                                roomCancellationTime = Convert.ToDateTime(System.DateTime.Now);
+                                                roomCancellationTime = System.DateTime.Now;
                                             basisType = HotelBookingEngine.MapHotelBoardBasis.GetMappedBoardBasis(roomRate.Attributes["MealPlan"].InnerText);
                                             if (_hotelStay.BasicPropertyInfo.BedType == null || !_hotelStay.BasicPropertyInfo.BedType.Contains(basisType))
                                                 _hotelStay.BasicPropertyInfo.BedType += (!string.IsNullOrEmpty(_hotelStay.BasicPropertyInfo.BedType) ? "," : "") + basisType;
@@ -488,18 +487,18 @@ namespace HotelSources
                             {
                                 if (string.IsNullOrEmpty(AbreRS.Address))
                                     if (n.SelectSingleNode("AddressLine") != null)
-                                        AbreRS.Address = Convert.ToString(hotel.SelectSingleNode("Info/Address/AddressLine").InnerText);
+                                        AbreRS.Address = hotel.SelectSingleNode("Info/Address/AddressLine").InnerText;
 
                                 if (string.IsNullOrEmpty(AbreRS.CityName))
                                     if (n.SelectSingleNode("CityName") != null)
-                                        AbreRS.CityName = Convert.ToString(n.SelectSingleNode("CityName").InnerText);
+                                        AbreRS.CityName = n.SelectSingleNode("CityName").InnerText;
 
                                 if (string.IsNullOrEmpty(AbreRS.CountryName))
                                     if (n.SelectSingleNode("CountryName") != null)
-                                        AbreRS.CountryName = Convert.ToString(n.SelectSingleNode("CountryName").InnerText);
+                                        AbreRS.CountryName = n.SelectSingleNode("CountryName").InnerText;
 
                                 if (n.SelectSingleNode("PostalCode") != null)
-                                    AbreRS.PostCode = Convert.ToString(n.SelectSingleNode("PostalCode").InnerText);
+                                    AbreRS.PostCode = n.SelectSingleNode("PostalCode").InnerText;
                             }
                             HotelProperty.GetCityInfo(ref AbreRS, _searchRequest.Request.HotelCity);
 
@@ -507,18 +506,18 @@ namespace HotelSources
                             if (n != null && string.IsNullOrEmpty(AbreRS.PhoneNo))
                             {
                                 if (n.Attributes["Phone"] != null)
-                                    AbreRS.PhoneNo = Convert.ToString(n.Attributes["Phone"].Value);
+                                    AbreRS.PhoneNo = n.Attributes["Phone"].Value;
                                 if (n.Attributes["Fax"] != null)
-                                    AbreRS.FaxNo = Convert.ToString(n.Attributes["Fax"].Value);
+                                    AbreRS.FaxNo = n.Attributes["Fax"].Value;
                             }
 
                             n = hotel.SelectSingleNode("Info/Policy");
                             if (n != null && string.IsNullOrEmpty(AbreRS.CheckInTime))
                             {
                                 if (n.Attributes["CheckInTime"] != null)
-                                    AbreRS.CheckInTime = Convert.ToString(n.Attributes["CheckInTime"].Value);
+                                    AbreRS.CheckInTime = n.Attributes["CheckInTime"].Value;
                                 if (n.Attributes["CheckOutTime"] != null)
-                                    AbreRS.CheckOutTime = Convert.ToString(n.Attributes["CheckOutTime"].Value);
+                                    AbreRS.CheckOutTime = n.Attributes["CheckOutTime"].Value;
                             } 
 
                             lstRoomType.AddRange(GetRoomCombination(hotel, values[1], ref ba, ref others, mealType, AbreRS.SourceId));
@@ -566,10 +565,10 @@ namespace HotelSources
                 {
                     if (!string.IsNullOrEmpty(r.RPH))
                     {
-                        for (int i = 0; i < r.RPH.ToString().Split(',').Count(); i++)
+                        for (int i = 0; i < r.RPH.Split(',').Count(); i++)
                         {
                             RoomRate rate = new RoomRate();
-                            rate.RPH = r.RPH.ToString().Split(',')[i];
+                            rate.RPH = r.RPH.Split(',')[i];
                             rate.Name = r.RoomType.Name;
                             rate.BookingCode = rr.BookingCode;
                             rate.CancelPenalties = rr.CancelPenalties;
@@ -593,7 +592,7 @@ namespace HotelSources
             foreach (RoomStayCandidatesType r in rooms)
             {
                 var list = roomRatesList.OrderBy(o => Convert.ToDecimal(o.Total.Amount)).ToList();
-                var FilteredRoomRateList = list.Where(y => Convert.ToInt32(y.RPH) == Convert.ToInt32(roomCount)).ToList();
+                var FilteredRoomRateList = list.Where(y => Convert.ToInt32(y.RPH) == roomCount).ToList();
                 roomCount++;
                 SeparateRoomList.Add(FilteredRoomRateList);
             }
@@ -696,7 +695,7 @@ namespace HotelSources
                         roomtype.Offer += (string.IsNullOrEmpty(roomtype.Offer) ? "" : "<br/>") + RR.Special;
                     roomtype.BoardBasis += (string.IsNullOrEmpty(roomtype.BoardBasis) ? "" : ",") + MealInfo(RR.MealPlan);
                     roomtype.RoomTypeCode += (!string.IsNullOrEmpty(roomtype.RoomTypeCode) ? "^" : "") + RR.BookingCode;
-                    roomtype.TotalPrice += Math.Round(((RR.Total.Amount != null ? Convert.ToDecimal(RR.Total.Amount) : Convert.ToDecimal(12)) / (Convert.ToInt16(1))), 2);
+                    roomtype.TotalPrice += Math.Round((RR.Total.Amount != null ? Convert.ToDecimal(RR.Total.Amount) : 12m), 2);
                     int RateCount = 0;
                     List<CancelPenaltyType> cancelPenaltyList = new List<CancelPenaltyType>();
                     CancelPenaltiesType cancelPolicies = new CancelPenaltiesType();
@@ -716,12 +715,12 @@ namespace HotelSources
                             cpt.AmountPercent.BasisType=AmountPercentTypeBasisType.DayRates;
                             cpt.AmountPercent.Amount = Math.Round(Convert.ToDecimal(cp.Charge.Amount.ToString()) * ConversionRate, 2);
                             ccp.Amount = Math.Round(Convert.ToDecimal(cp.Charge.Amount.ToString()) * ConversionRate, 2);
-                            ccp.End = Convert.ToDateTime(_searchRequest.Request.StayDateRange.Start).AddDays(-_searchRequest.Agent.PrePaymentDeadline);
+                            ccp.End = _searchRequest.Request.StayDateRange.Start.AddDays(-_searchRequest.Agent.PrePaymentDeadline);
                             ccp.Start = (_searchRequest.Request.StayDateRange.Start.AddDays(-Convert.ToInt32(cp.Deadline.Units)).AddDays(-_searchRequest.Agent.PrePaymentDeadline)) >= System.DateTime.Now.Date ? _searchRequest.Request.StayDateRange.Start.AddDays(-Convert.ToInt32(cp.Deadline.Units)).AddDays(-_searchRequest.Agent.PrePaymentDeadline) : System.DateTime.Now.Date;
                             ccp.Room = RoomPrice_Compare_Count + "";
                             CancelationPolicyList.Add(ccp);
 
-                            DateTime penaltyEnd = Convert.ToDateTime(_searchRequest.Request.StayDateRange.Start);
+                            DateTime penaltyEnd = _searchRequest.Request.StayDateRange.Start;
                             if (cp.Deadline.Units != null)
                                 penaltyEnd = _searchRequest.Request.StayDateRange.Start.AddDays(-Convert.ToInt32(cp.Deadline.Units)).AddDays(-1);
                             if (string.IsNullOrEmpty(CancellationDateInfo))
@@ -734,9 +733,9 @@ namespace HotelSources
                     else
                     {
                         CommonCancelPolicy ccp = new CommonCancelPolicy();
-                        ccp.Amount = Math.Round(((RR.Total.Amount != null ? Convert.ToDecimal(RR.Total.Amount) : Convert.ToDecimal(12)) / (Convert.ToInt16(1))) * ConversionRate, 2);
-                        ccp.End = Convert.ToDateTime(_searchRequest.Request.StayDateRange.Start);
-                        ccp.Start = Convert.ToDateTime(System.DateTime.Now);
+                        ccp.Amount = Math.Round((RR.Total.Amount != null ? Convert.ToDecimal(RR.Total.Amount) : 12m) * ConversionRate, 2);
+                        ccp.End = _searchRequest.Request.StayDateRange.Start;
+                        ccp.Start = System.DateTime.Now;
                         ccp.Room = RoomPrice_Compare_Count + "";
                         CancelationPolicyList.Add(ccp);
                         CancelPolicy.getDefaultCancelPolicy(ref cancelPolicies, _searchRequest.Request.StayDateRange.End);
@@ -783,8 +782,8 @@ namespace HotelSources
                         tempAPT.Amount = 0;
                         tempAPT.BasisType = AmountPercentTypeBasisType.DayRates;
                         tempCPT.AmountPercent = tempAPT;
-                        tempCPT.Start = Convert.ToDateTime(System.DateTime.Now.Date);
-                        tempCPT.End = Convert.ToDateTime(lstDates[0].Date).Date.AddDays(-1);
+                        tempCPT.Start = System.DateTime.Now.Date;
+                        tempCPT.End = lstDates[0].Date.AddDays(-1);
                         cancelPenaltyList_Details.Add(tempCPT);
                     }
                 }
@@ -792,7 +791,7 @@ namespace HotelSources
                 DateList = DateList.Distinct().ToList();
                 for (int i = 0; i < DateList.Count(); i++)
                 {
-                    getRoomCancelPolicy_List_Modified = CancelationPolicyList.Where(o => o.Start.Date <= Convert.ToDateTime(DateList[i].ToString().Split('_')[0]).Date && o.End.Date >= Convert.ToDateTime(DateList[i].ToString().Split('_')[1]).Date).ToList();
+                    getRoomCancelPolicy_List_Modified = CancelationPolicyList.Where(o => o.Start.Date <= Convert.ToDateTime(DateList[i].Split('_')[0]).Date && o.End.Date >= Convert.ToDateTime(DateList[i].Split('_')[1]).Date).ToList();
                     if (rooms.Length == getRoomCancelPolicy_List_Modified.Count())
                     {
                         CancelPenaltyType tempCPT = new CancelPenaltyType();
@@ -800,8 +799,8 @@ namespace HotelSources
                         tempAPT.Amount = getRoomCancelPolicy_List_Modified.Sum(o => o.Amount);
                         tempAPT.BasisType = AmountPercentTypeBasisType.DayRates;
                         tempCPT.AmountPercent = tempAPT;
-                        tempCPT.Start = Convert.ToDateTime(DateList[i].ToString().Split('_')[0]).Date;
-                        tempCPT.End = Convert.ToDateTime(DateList[i].ToString().Split('_')[1]).Date;
+                        tempCPT.Start = Convert.ToDateTime(DateList[i].Split('_')[0]).Date;
+                        tempCPT.End = Convert.ToDateTime(DateList[i].Split('_')[1]).Date;
                         cancelPenaltyList_Details.Add(tempCPT);
                     }
                 }
@@ -819,8 +818,8 @@ namespace HotelSources
                         tempAPT.Amount = cancelPenaltyList_Details[0].AmountPercent.Amount;
                         tempAPT.BasisType = AmountPercentTypeBasisType.DayRates;
                         tempCPT.AmountPercent = tempAPT;
-                        tempCPT.Start = Convert.ToDateTime(System.DateTime.Now.Date);
-                        tempCPT.End = Convert.ToDateTime(DateList[i].ToString().Split('_')[1]);
+                        tempCPT.Start = System.DateTime.Now.Date;
+                        tempCPT.End = Convert.ToDateTime(DateList[i].Split('_')[1]);
                         cancelPenaltyList_Details.Clear();
                         cancelPenaltyList_Details.Add(tempCPT);
 
@@ -828,7 +827,7 @@ namespace HotelSources
 
 
 
-                    amountDetail = amountDetail + " " + Convert.ToDateTime(cancelPenaltyList_Details[i].Start).Date.ToString("dd/MM/yyyy") + " - " + Convert.ToDateTime(cancelPenaltyList_Details[i].End).Date.ToString("dd/MM/yyyy") + " - " + cancelPenaltyList_Details[i].AmountPercent.Amount.ToString() + " ";
+                    amountDetail = amountDetail + " " + cancelPenaltyList_Details[i].Start.Date.ToString("dd/MM/yyyy") + " - " + cancelPenaltyList_Details[i].End.Date.ToString("dd/MM/yyyy") + " - " + cancelPenaltyList_Details[i].AmountPercent.Amount.ToString() + " ";
 
 
                 }
@@ -900,7 +899,7 @@ namespace HotelSources
                 {
                     Audit.HotelBookingLog(traceid, EventType.Book.ToString(), "Lorvemex Book:- error while generating book request: Exception- " + ex.Message, "", "", false);
                 }
-                if (bookingRQ != string.Empty && Convert.ToString(ConfigurationManager.AppSettings["IsBookingLive"]) == "1" && GetSupplierRS(bookingRQ, HotelActionURL + "hotelres", ref bookingRS))
+                if (bookingRQ != string.Empty && ConfigurationManager.AppSettings["IsBookingLive"] == "1" && GetSupplierRS(bookingRQ, HotelActionURL + "hotelres", ref bookingRS))
                 {
                     try
                     {
@@ -1311,8 +1310,7 @@ namespace HotelSources
 
         private string EncryptInfo(string total, string currency, DateTime dateTime)
         {
-            string MiscInfo = string.Empty;
-            MiscInfo = total + "|" + currency + "|" + dateTime.ToString("yyyy-MM-dd");
+            string MiscInfo = total + "|" + currency + "|" + dateTime.ToString("yyyy-MM-dd");
             return EncryptDecryptData.Encode(MiscInfo);
         }
     }
